@@ -98,10 +98,10 @@ namespace Velviro.DataAccess
             beforeObjectSave();
             if (_AddNew)
             {
-                // The flag is cleared before addObject runs, so if the insert throws, the next
-                // Save calls updateObject on an unsaved record.
-                _AddNew = false;
+                // The flag is cleared only once addObject has returned, so an insert that throws
+                // is tried again by the next Save.
                 _ID = addObject();
+                _AddNew = false;
             }
             else
             {
