@@ -137,12 +137,11 @@ namespace Velviro.DataAccess
 
             try
             {
-                // The flag is set before the connection is opened; if opening or BeginTransaction
-                // fails, the flag stays true and the next BeginTransaction call reports a
-                // transaction already in progress.
-                _sqlTransactionInProgress = true;
+                // The flag is set only once the transaction has begun, so a connection that fails
+                // to open leaves no transaction in progress.
                 _oSqlTransactedConnection = GetOpenSqlConnection();
                 _oSqlTransaction = _oSqlTransactedConnection.BeginTransaction();
+                _sqlTransactionInProgress = true;
             }
             catch (Exception oEx)
             {
