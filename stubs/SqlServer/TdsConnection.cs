@@ -86,9 +86,16 @@ namespace SqlServerStandIn
                     SkipAllHeaders();
                     var request = UInt16();
                     var descriptor = BitConverter.GetBytes(1L);
-                    if (request == 5) _session.Begin(); else _session.End(request == 7);
-                    if (request == 5) WriteEnvChange(8, descriptor, new byte[0]);
-                    else WriteEnvChange(request == 7 ? 9 : 10, new byte[0], descriptor);
+                    if (request == 5)
+                    {
+                        _session.Begin();
+                        WriteEnvChange(8, descriptor, new byte[0]);
+                    }
+                    else
+                    {
+                        _session.End(request == 7);
+                        WriteEnvChange(request == 7 ? 9 : 10, new byte[0], descriptor);
+                    }
                     WriteDone(0xFD, 0, 0, 0);
                     break;
                 case 0x06: // attention
@@ -161,8 +168,9 @@ namespace SqlServerStandIn
                         var length = UInt16();
                         return length == 0xFFFF ? null : Ucs2(length / 2);
                     }
-                    if (BitConverter.ToUInt64(_in, _pos) == ulong.MaxValue) { _pos += 8; return null; }
+                    var totalLength = BitConverter.ToUInt64(_in, _pos);
                     _pos += 8;
+                    if (totalLength == ulong.MaxValue) return null;
                     var text = new StringBuilder();
                     for (int chunk; (chunk = BitConverter.ToInt32(_in, _pos)) != 0;)
                     {
