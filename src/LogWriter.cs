@@ -31,8 +31,8 @@ namespace Velviro.DataAccess
         /// <param name="value">The string to write.</param>
         public override void Write(string value)
         {
-            if (!Logger.IsDebugEnabled) return;
-            // A null value throws here, once debug logging is on.
+            // A null value writes nothing, as with any TextWriter.
+            if (value == null || !Logger.IsDebugEnabled) return;
             var valueToWrite = value.TrimEnd('\r', '\n');
             valueToWrite = Regex.Replace(valueToWrite, @"\r\n?|\n", " ");
             Logger.Debug(valueToWrite);

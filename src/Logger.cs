@@ -124,29 +124,42 @@ namespace Velviro.DataAccess
             message = RedactPwds(message);
 
             var index = message.IndexOf("@Password=", StringComparison.OrdinalIgnoreCase);
-            if (index < 0) return message;
-
-            var front = message.Substring(0, index);
-            var commaIndex = message.IndexOf(",", index, StringComparison.OrdinalIgnoreCase);
-            var back = commaIndex > -1 ? message.Substring(commaIndex) : string.Empty;
-            message = front + "@Password='****'" + back;
+            while (index >= 0)
+            {
+                var front = message.Substring(0, index);
+                var commaIndex = message.IndexOf(",", index, StringComparison.OrdinalIgnoreCase);
+                var back = commaIndex > -1 ? message.Substring(commaIndex) : string.Empty;
+                message = front + "@Password='****'" + back;
+                index = message.IndexOf("@Password=", index + 1, StringComparison.OrdinalIgnoreCase);
+            }
             return message;
         }
 
         /// <summary>
-        /// Masks only the first "pwd=", up to the next semicolon or the end.
+        /// Masks each "pwd=" and "password=", up to the next semicolon or the end.
         /// </summary>
         public static string RedactPwds(string message)
         {
             if (message == null) return null;
 
-            var ieqIndex = message.IndexOf("pwd=", StringComparison.OrdinalIgnoreCase);
-            if (ieqIndex < 0) return message;
-
-            var front = message.Substring(0, ieqIndex);
-            var commaIndex = message.IndexOf(";", ieqIndex, StringComparison.OrdinalIgnoreCase);
-            var back = commaIndex > -1 ? message.Substring(commaIndex) : string.Empty;
-            message = front + "pwd='****'" + back;
+            foreach (var keyword in new[] { "pwd=", "password=" })
+            {
+                var ieqIndex = message.IndexOf(keyword, StringComparison.OrdinalIgnoreCase);
+                while (ieqIndex >= 0)
+                {
+                    // "password=" is masked only as a keyword of its own, not at the end of a longer
+                    // name such as the "@Password" parameter, which RedactPasswords masks.
+                    var previous = ieqIndex > 0 ? message[ieqIndex - 1] : ';';
+                    if (keyword == "pwd=" || !(char.IsLetterOrDigit(previous) || previous == '@'))
+                    {
+                        var front = message.Substring(0, ieqIndex);
+                        var commaIndex = message.IndexOf(";", ieqIndex, StringComparison.OrdinalIgnoreCase);
+                        var back = commaIndex > -1 ? message.Substring(commaIndex) : string.Empty;
+                        message = front + keyword + "'****'" + back;
+                    }
+                    ieqIndex = message.IndexOf(keyword, ieqIndex + 1, StringComparison.OrdinalIgnoreCase);
+                }
+            }
             return message;
         }
 
@@ -161,8 +174,8 @@ namespace Velviro.DataAccess
 
             if (stackFrames != null)
             {
-                // go upstack until you find the first class name that matches
-                for (var i = 0; i < stackFrames.Length; i++)
+                // go upstack until you find the first class name that matches, and stop there
+                for (var i = 0; i < stackFrames.Length && targetMethodIndex == int.MaxValue; i++)
                 {
                     var methodbase = stackFrames[i].GetMethod();
 

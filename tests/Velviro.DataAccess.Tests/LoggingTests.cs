@@ -41,14 +41,14 @@ namespace Velviro.DataAccess.Tests
             Logger.DoAfterLog += handler;
             try
             {
-                Logger.Warn("login @Password='abc', pwd=xyz;Server=s", error);
+                Logger.Warn("login @Password='abc', @Password='def', pwd=xyz;Password=uvw;Server=s", error);
             }
             finally
             {
                 Logger.DoAfterLog -= handler;
             }
 
-            var expected = "PP.LoggingTests.Logger_prefixes_masks_and_raises_DoAfterLog: login @Password='****', pwd='****';Server=s";
+            var expected = "PP.LoggingTests.Logger_prefixes_masks_and_raises_DoAfterLog: login @Password='****', @Password='****', pwd='****';password='****';Server=s";
             Assert.Equal(new[] { "WARN " + expected + " | InvalidOperationException" }, TestLog.Take());
             Assert.Equal(expected, raisedMessage);
             Assert.Equal(Logger.ErrorLevel.Warn, raisedLevel);
