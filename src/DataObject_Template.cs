@@ -46,16 +46,21 @@ namespace Velviro.DataAccess
             _retrieved = false;
             initializeVariables();
             var oDataReader = getObject(objectID);
-            // Only the first row is loaded; any further rows are ignored.
-            if (oDataReader.Read())
+            try
             {
-                _AddNew = false;
-                loadVariables(oDataReader);
-                _retrieved = true;
+                // Only the first row is loaded; any further rows are ignored.
+                if (oDataReader.Read())
+                {
+                    _AddNew = false;
+                    loadVariables(oDataReader);
+                    _retrieved = true;
+                }
             }
-
-            // The reader is not closed if loadVariables throws.
-            oDataReader.Close();
+            finally
+            {
+                // The reader is closed even when loadVariables throws.
+                oDataReader.Close();
+            }
             Trace.WriteLine(string.Format("END  -{0}.Retrieve({1})", ToString(), objectID));
             return _retrieved;
         }

@@ -15,10 +15,12 @@ namespace Velviro.DataAccess
     public abstract class Database
     {
         /// <summary>
-        /// The connection string is static, so every constructor call replaces the value used by
-        /// all Database instances, including objects built earlier.
+        /// The last connection string given to a constructor, which the static connectionString
+        /// property returns; each instance queries with its own _connectionString.
         /// </summary>
-        private static string _connectionString;
+        private static string _sharedConnectionString;
+
+        private readonly string _connectionString;
 
         protected bool OnErrorResumeNext = false;
 
@@ -30,7 +32,7 @@ namespace Velviro.DataAccess
         /// </summary>
         protected Database()
         {
-            _connectionString = System.Configuration.ConfigurationManager.AppSettings["ConnectionString"];
+            _sharedConnectionString = _connectionString = System.Configuration.ConfigurationManager.AppSettings["ConnectionString"];
             if (string.IsNullOrEmpty(_connectionString))
             {
                 var message = "Could not find the default connection string in the \"" + GetConfigFile() + "\" file.";
@@ -41,25 +43,25 @@ namespace Velviro.DataAccess
 
         /// <summary>
         /// Takes the connection string as given, with no check for null or empty; the value also
-        /// becomes the shared default for every other instance.
+        /// becomes the one that the static connectionString property returns.
         /// </summary>
         protected Database(string connectionString)
         {
-            _connectionString = connectionString;
+            _sharedConnectionString = _connectionString = connectionString;
         }
 
         #region Connection String
         // ReSharper disable once ConvertToAutoProperty
-        public static string connectionString => _connectionString;
+        public static string connectionString => _sharedConnectionString;
 
         /// <summary>
-        /// Only proves that a connection can be opened; the connection is not closed or disposed
-        /// here.
+        /// Only proves that a connection can be opened; the connection is closed again at once.
         /// </summary>
         public void TestConnectionString()
         {
             var oSqlConnection = new SqlConnection(_connectionString);
             oSqlConnection.Open();
+            oSqlConnection.Close();
         }
 
         public abstract void TestDatabaseVersion();
@@ -88,7 +90,7 @@ namespace Velviro.DataAccess
         /// A connection string the builder cannot parse is logged as "(unreadable)" rather than
         /// letting a second exception hide the connection failure.
         /// </summary>
-        private static string GetLoggableConnectionString()
+        private string GetLoggableConnectionString()
         {
             try
             {
@@ -145,6 +147,8 @@ namespace Velviro.DataAccess
             }
             catch (Exception oEx)
             {
+                // A connection that opened but could not begin the transaction is closed again.
+                _oSqlTransactedConnection?.Close();
                 Logger.Error(ErrBegintrans, oEx);
                 throw new Exception(ErrBegintrans, oEx);
             }
@@ -341,10 +345,11 @@ namespace Velviro.DataAccess
         {
             try
             {
-                // A null result throws NullReferenceException and is mapped to defaultValue; a
-                // DBNull result gives its ToString() text, an empty string, instead of the
-                // default.
-                return GetField(spName, parameterValues).ToString();
+                // No rows and a database NULL both give defaultValue.
+                var result = GetField(spName, parameterValues);
+                if (result == null || result == DBNull.Value)
+                    return defaultValue;
+                return result.ToString();
             }
             catch (NullReferenceException)
             {
@@ -390,9 +395,12 @@ namespace Velviro.DataAccess
             {
                 try
                 {
-                    // Convert.ToInt32(null) returns 0, so no rows gives 0 rather than
-                    // defaultValue; DBNull throws InvalidCastException and does give defaultValue.
-                    return Convert.ToInt32(GetField(spName, parameterValues));
+                    // No rows gives defaultValue here, as Convert.ToInt32(null) would return 0;
+                    // DBNull throws InvalidCastException and also gives defaultValue.
+                    var result = GetField(spName, parameterValues);
+                    if (result == null)
+                        return defaultValue;
+                    return Convert.ToInt32(result);
                 }
                 catch (NullReferenceException)
                 {
@@ -408,7 +416,10 @@ namespace Velviro.DataAccess
                     throw;
                 }
             }
-            return Convert.ToInt32(GetField(false, spName, parameterValues));
+            var field = GetField(false, spName, parameterValues);
+            if (field == null)
+                return defaultValue;
+            return Convert.ToInt32(field);
         }
 
 
@@ -423,9 +434,11 @@ namespace Velviro.DataAccess
         {
             try
             {
-                // Same null behaviour as GetInt32: no rows gives 0.0, a DBNull value gives
-                // defaultValue.
-                return Convert.ToDouble(GetField(spName, parameterValues));
+                // Same null behaviour as GetInt32: no rows and a DBNull value give defaultValue.
+                var result = GetField(spName, parameterValues);
+                if (result == null)
+                    return defaultValue;
+                return Convert.ToDouble(result);
             }
             catch (NullReferenceException)
             {
@@ -454,9 +467,11 @@ namespace Velviro.DataAccess
         {
             try
             {
-                // No rows gives false, not defaultValue, because Convert.ToBoolean(null) returns
-                // false.
-                return Convert.ToBoolean(GetField(spName, parameterValues));
+                // No rows gives defaultValue here, as Convert.ToBoolean(null) would return false.
+                var result = GetField(spName, parameterValues);
+                if (result == null)
+                    return defaultValue;
+                return Convert.ToBoolean(result);
             }
             catch (NullReferenceException)
             {
@@ -635,12 +650,16 @@ namespace Velviro.DataAccess
             {
                 try
                 {
-                    // Outside a transaction the XML reader gets a new unopened connection.
-                    xmlReader = _sqlTransactionInProgress ?
-                        SqlHelper.ExecuteXmlReader(_oSqlTransaction, CommandType.StoredProcedure, spName, parameterValues) :
-                        SqlHelper.ExecuteXmlReader(new SqlConnection(_connectionString), CommandType.StoredProcedure, spName, parameterValues);
+                    // Outside a transaction the XML reader gets a new unopened connection, which
+                    // is closed once the XML has been read.
+                    using (var oSqlConnection = _sqlTransactionInProgress ? null : new SqlConnection(_connectionString))
+                    {
+                        xmlReader = _sqlTransactionInProgress ?
+                            SqlHelper.ExecuteXmlReader(_oSqlTransaction, CommandType.StoredProcedure, spName, parameterValues) :
+                            SqlHelper.ExecuteXmlReader(oSqlConnection, CommandType.StoredProcedure, spName, parameterValues);
 
-                    strXml = GetStringFromXmlReader(xmlReader);
+                        strXml = GetStringFromXmlReader(xmlReader);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -650,11 +669,14 @@ namespace Velviro.DataAccess
             }
             else
             {
-                xmlReader = _sqlTransactionInProgress ?
-                    SqlHelper.ExecuteXmlReader(_oSqlTransaction, CommandType.StoredProcedure, spName, parameterValues) :
-                    SqlHelper.ExecuteXmlReader(new SqlConnection(_connectionString), CommandType.StoredProcedure, spName, parameterValues);
+                using (var oSqlConnection = _sqlTransactionInProgress ? null : new SqlConnection(_connectionString))
+                {
+                    xmlReader = _sqlTransactionInProgress ?
+                        SqlHelper.ExecuteXmlReader(_oSqlTransaction, CommandType.StoredProcedure, spName, parameterValues) :
+                        SqlHelper.ExecuteXmlReader(oSqlConnection, CommandType.StoredProcedure, spName, parameterValues);
 
-                strXml = GetStringFromXmlReader(xmlReader);
+                    strXml = GetStringFromXmlReader(xmlReader);
+                }
             }
 
             return strXml;

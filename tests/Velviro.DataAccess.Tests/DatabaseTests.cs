@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -41,8 +42,10 @@ namespace Velviro.DataAccess.Tests
         [Fact]
         public void TestConnectionString_opens_a_connection_and_throws_for_an_unreachable_server()
         {
-            new TestDatabase().TestConnectionString();
+            var db = new TestDatabase();
+            db.TestConnectionString();
             Assert.ThrowsAny<SqlException>(() => new TestDatabase("Data Source=127.0.0.1,1;Connect Timeout=2").TestConnectionString());
+            db.TestConnectionString(); // keeps its own connection string
         }
 
         [Fact]
@@ -56,7 +59,7 @@ namespace Velviro.DataAccess.Tests
             Assert.Equal("An error occured while attempting to begin a database transaction.", again.Message);
             Assert.IsType<SqlException>(again.InnerException);
             var log = TestLog.Take();
-            Assert.Contains(log, line => line.StartsWith("ERROR PP.DB.") && line.Contains("connectionString = Data Source=127.0.0.1,1;User ID=u;Password=****;") && line.EndsWith("| SqlException"));
+            Assert.Contains(log, line => line.StartsWith("ERROR PP.DB.") && line.Contains("connectionString = Data Source=127.0.0.1,1;User ID=u;password='****';") && line.EndsWith("| SqlException"));
             Assert.DoesNotContain(log, line => line.Contains("secret"));
         }
 
@@ -69,12 +72,16 @@ namespace Velviro.DataAccess.Tests
             var db = new TestDatabase();
             Assert.Equal("text", db.GetString("default", "Echo", Value("text")));
             Assert.Equal("default", db.GetString("default", "Nothing"));
+            Assert.Equal("default", db.GetString("default", "Echo", Value(DBNull.Value)));
             Assert.Equal(42, db.GetInt32(-1, "Echo", Value(42)));
             Assert.Equal(-1, db.GetInt32(-1, "Echo", Value(DBNull.Value)));
+            Assert.Equal(-1, db.GetInt32(-1, "Nothing"));
             Assert.Equal(2.5, db.GetDouble(-1, "Echo", Value(2.5)));
             Assert.Equal(-1, db.GetDouble(-1, "Echo", Value(DBNull.Value)));
+            Assert.Equal(-1, db.GetDouble(-1, "Nothing"));
             Assert.True(db.GetBool(false, "Echo", Value(true)));
             Assert.True(db.GetBool(true, "Echo", Value(DBNull.Value)));
+            Assert.True(db.GetBool(true, "Nothing"));
             Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), db.GetDateTime(null, "Echo", Value(new DateTime(2024, 1, 2, 3, 4, 5))));
             Assert.Null(db.GetDateTime(null, "Echo", Value(DBNull.Value)));
         }
@@ -101,7 +108,10 @@ namespace Velviro.DataAccess.Tests
         {
             var ann = AddCustomer("Xml Ann");
             Assert.Contains("<customer id=\"" + ann.ID + "\" name=\"Xml Ann\" />", new Customer().ToXml());
-            Assert.Equal("<none/>", new TestDatabase().GetXml("<none/>", "Nothing"));
+            // Each call gives its connection back: with a pool of one, a second call would wait.
+            var db = new TestDatabase(ConfigurationManager.AppSettings["ConnectionString"] + "Max Pool Size=1;Connect Timeout=3");
+            Assert.Equal("<none/>", db.GetXml("<none/>", "Nothing"));
+            Assert.Equal("<none/>", db.GetXml("<none/>", "Nothing"));
         }
 
         [Fact]

@@ -11,8 +11,7 @@ using log4net.Appender;
 using log4net.Config;
 using Xunit;
 
-// Database keeps its connection string in a static field, which the tests set in turn, so they
-// run one at a time.
+// The tests share the log and the stand-in's database, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Velviro.DataAccess.Tests
