@@ -144,20 +144,20 @@ namespace Velviro.DataAccess
 
             foreach (var keyword in new[] { "pwd=", "password=" })
             {
-                var ieqIndex = message.IndexOf(keyword, StringComparison.OrdinalIgnoreCase);
-                while (ieqIndex >= 0)
+                var keywordIndex = message.IndexOf(keyword, StringComparison.OrdinalIgnoreCase);
+                while (keywordIndex >= 0)
                 {
                     // "password=" is masked only as a keyword of its own, not at the end of a longer
                     // name such as the "@Password" parameter, which RedactPasswords masks.
-                    var previous = ieqIndex > 0 ? message[ieqIndex - 1] : ';';
+                    var previous = keywordIndex > 0 ? message[keywordIndex - 1] : ';';
                     if (keyword == "pwd=" || !(char.IsLetterOrDigit(previous) || previous == '@'))
                     {
-                        var front = message.Substring(0, ieqIndex);
-                        var commaIndex = message.IndexOf(";", ieqIndex, StringComparison.OrdinalIgnoreCase);
-                        var back = commaIndex > -1 ? message.Substring(commaIndex) : string.Empty;
+                        var front = message.Substring(0, keywordIndex);
+                        var semicolonIndex = message.IndexOf(";", keywordIndex, StringComparison.OrdinalIgnoreCase);
+                        var back = semicolonIndex > -1 ? message.Substring(semicolonIndex) : string.Empty;
                         message = front + keyword + "'****'" + back;
                     }
-                    ieqIndex = message.IndexOf(keyword, ieqIndex + 1, StringComparison.OrdinalIgnoreCase);
+                    keywordIndex = message.IndexOf(keyword, keywordIndex + 1, StringComparison.OrdinalIgnoreCase);
                 }
             }
             return message;
