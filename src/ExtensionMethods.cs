@@ -38,8 +38,7 @@ namespace Velviro.DataAccess
         /// <returns></returns>
         public static bool ToBool(this string strToBool, bool defaultValue, bool extendedValues)
         {
-            var result = strToBool.ToNullableBool(defaultValue, extendedValues);
-            return result ?? defaultValue;
+            return strToBool.ToNullableBool(defaultValue, extendedValues) ?? defaultValue;
         }
 
         public static bool? ToNullableBool(this string strToBool, bool? defaultValue, bool extendedValues)
@@ -160,7 +159,7 @@ namespace Velviro.DataAccess
         public static bool ToBool(this object objToBool, bool defaultValue, bool extendedValues)
         {
             // Null and DBNull give defaultValue; anything else is parsed from its ToString() text.
-            return !(objToBool != null && !Convert.IsDBNull(objToBool)) ? defaultValue : objToBool.ToString().ToBool(defaultValue, extendedValues);
+            return objToBool == null || Convert.IsDBNull(objToBool) ? defaultValue : objToBool.ToString().ToBool(defaultValue, extendedValues);
         }
 
         /// <summary>
